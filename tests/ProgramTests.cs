@@ -95,8 +95,9 @@ public class ProgramTests : IDisposable
         string ini = GameFile("gamesettings", ".ini"), pnach = GameFile("cheats", ".pnach");
         Directory.CreateDirectory(Path.GetDirectoryName(ini));
         Directory.CreateDirectory(Path.GetDirectoryName(pnach));
-        File.WriteAllText(ini, "[EmuCore]\nEnableCheats = false\n");
-        File.WriteAllText(pnach, "// my own codes\n");
+        string userIni = "[EmuCore]\nEnableCheats = false\n", userPnach = "// my own codes\n";
+        File.WriteAllText(ini, userIni);
+        File.WriteAllText(pnach, userPnach);
         byte[] patch = File.ReadAllBytes(Path.Combine(Root, "src", "res", "game.patch"));
         string unlock = File.ReadAllText(Path.Combine(Root, "src", "res", "unlock.pnach"));
 
@@ -115,15 +116,15 @@ public class ProgramTests : IDisposable
         Assert.Contains("upscale_multiplier = " + Manifest["upscale"], written);
         Assert.Contains("[Cheats]\nEnable = " + unlock.Split('\n').First(l => l.StartsWith("[")).Trim('[', ']'), written.Replace("\r", ""));
         Assert.Equal(unlock, File.ReadAllText(pnach));
-        Assert.Equal("[EmuCore]\nEnableCheats = false\n", File.ReadAllText(ini + ".arabic_orig"));
-        Assert.Equal("// my own codes\n", File.ReadAllText(pnach + ".arabic_orig"));
+        Assert.Equal(userIni, File.ReadAllText(ini + ".arabic_orig"));
+        Assert.Equal(userPnach, File.ReadAllText(pnach + ".arabic_orig"));
 
         var (rcode, rlog) = Cli("remove", iso);
         Assert.Equal(0, rcode);
         Assert.EndsWith("OK", rlog);
         Assert.False(File.Exists(outIso));
-        Assert.Equal("[EmuCore]\nEnableCheats = false\n", File.ReadAllText(ini));
-        Assert.Equal("// my own codes\n", File.ReadAllText(pnach));
+        Assert.Equal(userIni, File.ReadAllText(ini));
+        Assert.Equal(userPnach, File.ReadAllText(pnach));
         Assert.False(File.Exists(ini + ".arabic_orig") || File.Exists(pnach + ".arabic_orig"));
     }
 
