@@ -257,8 +257,8 @@ class Ps2Engine {
         // 24..39, the record count at 48, and records from 52. Each record is an int64 offset, an
         // int32 output length, an int32 compressed length, then the data.
         if (Encoding.ASCII.GetString(d, 0, 6) != "TCHAR1") { Log("ملف التعريب داخل المثبّت تالف.", true); return false; }
-        string sha0 = Hex(d.Skip(8).Take(16).ToArray());
-        string sha1 = Hex(d.Skip(24).Take(16).ToArray());
+        string origMd5 = Hex(d.Skip(8).Take(16).ToArray());
+        string outMd5 = Hex(d.Skip(24).Take(16).ToArray());
         int count = BitConverter.ToInt32(d, 48);
 
         // An existing output of the right size is kept if its hash matches. Otherwise it is
@@ -266,7 +266,7 @@ class Ps2Engine {
         bool ready = File.Exists(outPath) && new FileInfo(outPath).Length == C.Size;
         if (ready) {
             Log("جارٍ فحص النسخة المعرّبة الموجودة...");
-            if (Md5(outPath, 0, 100) == sha1) Log("• النسخة المعرّبة موجودة وسليمة.");
+            if (Md5(outPath, 0, 100) == outMd5) Log("• النسخة المعرّبة موجودة وسليمة.");
             else ready = false;
         }
         if (!ready) {
@@ -278,13 +278,12 @@ class Ps2Engine {
                 return false;
             }
             Log("جارٍ التحقق من ملف اللعبة الأصلي...");
-            if (Md5(iso, 0, 30) != sha0) {
+            if (Md5(iso, 0, 30) != origMd5) {
                 Log("الملف ليس النسخة الأصلية غير المعدّلة من " + C.Serial + ". التعريب يُطبَّق عليها فقط.", true);
                 return false;
             }
             Log("جارٍ إنشاء النسخة المعرّبة...");
-            // The build goes to .tmp, and outPath only appears once the whole result hashes to
-            // sha1.
+            // The build goes to .tmp, and outPath only appears once the whole result hashes to outMd5.
             string tmp = outPath + ".tmp";
             using (var src = File.OpenRead(iso))
             using (var o = File.Create(tmp)) {
@@ -323,7 +322,7 @@ class Ps2Engine {
                 }
             }
             Log("جارٍ التحقق من النسخة المعرّبة...");
-            if (Md5(tmp, 80, 100) != sha1) {
+            if (Md5(tmp, 80, 100) != outMd5) {
                 File.Delete(tmp);
                 Log("فشل التحقق من النسخة المعرّبة؛ لم يُكتب شيء. أعد المحاولة.", true);
                 return false;
