@@ -23,18 +23,18 @@ static class Program {
             return 0;
         }
         if (a.Length >= 3 && a[0] == "--cli") {
-            var log = new System.Text.StringBuilder();
+            var log = new StringBuilder();
             var eng = new Ps2Engine(Ps2Cfg.Load(),
                 (m, er) => log.AppendLine((er ? "ERR " : "") + m));
-            bool ok2 = false;
+            bool ok = false;
             // Any verb other than "install" removes. Install always turns on both quality and
             // unlock. The exit code is 0 on success and 1 otherwise, and the log is written only
             // when a fourth argument is given.
-            try { ok2 = a[1] == "install" ? eng.Install(a[2], true, true) : eng.Remove(a[2]); }
+            try { ok = a[1] == "install" ? eng.Install(a[2], true, true) : eng.Remove(a[2]); }
             catch (Exception e) { log.AppendLine("ERR " + e); }
-            log.AppendLine(ok2 ? "OK" : "FAILED");
+            log.AppendLine(ok ? "OK" : "FAILED");
             if (a.Length > 3) File.WriteAllText(a[3], log.ToString(), new UTF8Encoding(false));
-            return ok2 ? 0 : 1;
+            return ok ? 0 : 1;
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
