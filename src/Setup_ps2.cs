@@ -113,7 +113,7 @@ class Ps2Engine {
         return d.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    // مجلدات ألعاب المستخدم النفسها من إعدادات PCSX2
+    // مجلدات ألعاب المستخدم نفسها من إعدادات PCSX2
     List<string> Pcsx2GameDirs() {
         var r = new List<string>();
         var iniFiles = new List<string>();
